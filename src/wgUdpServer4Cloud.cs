@@ -682,7 +682,7 @@ namespace VALMEDOR.Core
                     }
                     else
                     {
-                        iretHost = wgUdpComm.GetIPEndByIPAddr(ipAddr, ipPort, ref endp);
+                        iretHost = GetIPEndByIPAddr(ipAddr, ipPort, ref endp);
                         if (iretHost < 0)
                         {
                             return iret;
