@@ -654,6 +654,7 @@ namespace VALMEDOR.Core
         private System.Collections.ArrayList arrSNReceived = new System.Collections.ArrayList();
 
         private byte[] cmdtemp = new byte[64+988];
+        private volatile bool bWaiting4Mobile = false;//udp_get4shortpacket takes the replies from UDPQueue4Mobile while it waits
         public Int32 UDP_OnlySend(Byte[] cmd, int parWaitMs, string ipAddr, int ipPort)
         {
             Int32 iret = -13;
@@ -762,6 +763,7 @@ namespace VALMEDOR.Core
             recv = null;
             try
             {
+                bWaiting4Mobile = true;
                 System.Net.IPEndPoint endp = null;
                 string iPaddr = ipAddr;
                 int iPPort = ipPort;
@@ -880,6 +882,10 @@ namespace VALMEDOR.Core
             catch (Exception)
             {
             }
+            finally
+            {
+                bWaiting4Mobile = false;
+            }
             return iret;
         }
 
@@ -895,16 +901,16 @@ namespace VALMEDOR.Core
             {
                 do
                 {
-                    if (UDPQueue4Mobile.Count > 0)
+                    if (UDPQueue4Mobile.Count > 0 && !bWaiting4Mobile)
                     {
                         Byte[] chk;
 
                         lock (UDPQueue4Mobile.SyncRoot)
                         {
-                            chk = (Byte[])UDPQueue4Mobile.Dequeue();
+                            chk = UDPQueue4Mobile.Count > 0 ? (Byte[])UDPQueue4Mobile.Dequeue() : null;//udp_get4shortpacket may have cleared it
                         }
 
-                        if (chk.Length == 64 && chk[1] == 0x28 && chk[9] == 0xF0)
+                        if (chk != null && chk.Length == 64 && chk[1] == 0x28 && chk[9] == 0xF0)
                         {//搜索
                          //回应
                             uint sn = BitConverter.ToUInt32(chk, 4);
