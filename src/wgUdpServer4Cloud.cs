@@ -188,6 +188,7 @@ namespace VALMEDOR.Core
                     catch (System.Net.Sockets.SocketException ex1)
                     {
                         wgAppConfig.wgLog(ex1.ToString());
+                        UdpSocket.Close();
                         UdpSocket = null;
                         UdpSocket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         wgUdpComm.SockSpecialSet(ref UdpSocket);
@@ -587,7 +588,7 @@ namespace VALMEDOR.Core
 
                         wgTools.WriteLine(String.Format("tries = {0:d} cmd={1}", (3 - tries), BitConverter.ToString(cmd)));
 
-                        if (xid == Int32.MaxValue)
+                        if (xid == uint.MaxValue)
                         {
                             iret = 1;
                             return iret;
@@ -635,6 +636,7 @@ namespace VALMEDOR.Core
                    
                         UdpSocket.SendTo(cmd, epTemp);
                         listenStartRun();
+                        iret = 1;
 
                 }
             }
@@ -761,6 +763,7 @@ namespace VALMEDOR.Core
         {
             Int32 iret = -13;
             recv = null;
+            Queue others = new Queue();//packets that are not this reply, such as mobile searches, go back to UDPQueue4Mobile
             try
             {
                 bWaiting4Mobile = true;
@@ -787,6 +790,7 @@ namespace VALMEDOR.Core
 
                 lock (UDPQueue4Mobile.SyncRoot)
                 {
+                    others = (Queue)UDPQueue4Mobile.Clone();
                     UDPQueue4Mobile.Clear();
                 }
                 if (endp != null)
@@ -829,6 +833,7 @@ namespace VALMEDOR.Core
                                 Int64 @long = getXidOfCommand(chk);
                                 if (xid != 0 && xid != @long && xid != uint.MaxValue)
                                 {
+                                    others.Enqueue(chk);
                                     continue;
                                 }
 
@@ -841,6 +846,7 @@ namespace VALMEDOR.Core
 
                                 if (bValid <= 0)
                                 {
+                                    others.Enqueue(chk);
                                     continue;
                                 }
 
@@ -884,6 +890,10 @@ namespace VALMEDOR.Core
             }
             finally
             {
+                lock (UDPQueue4Mobile.SyncRoot)
+                {
+                    foreach (object packet in others) UDPQueue4Mobile.Enqueue(packet);
+                }
                 bWaiting4Mobile = false;
             }
             return iret;

@@ -146,12 +146,14 @@ namespace VALMEDOR.Core.Tests
         }
 
         [Fact]
-        public void UdpGetNoTries_RoutesBySn()
+        public void UdpGetNoTries_RoutesBySnOrReturnsAtOnceWhenNotWaiting()
         {
             StartWithDevice();
-            Echo();
             byte[] recv = null;
             var cmd = Packet(0x20, SN);
+            // xid uint.MaxValue: send and wait for no reply
+            Assert.Equal(1, server.udp_get_notries(cmd, 300, uint.MaxValue, "127.0.0.1", PortOf(device), ref recv));
+            Echo();
             using (var elsewhere = NewClient())
             {
                 Assert.Equal(1, server.udp_get_notries(cmd, 300, 0, "127.0.0.1", PortOf(elsewhere), ref recv));
@@ -195,18 +197,26 @@ namespace VALMEDOR.Core.Tests
         }
 
         [Fact]
-        public void MobileSearch_IsRelayedToRecordedDevice()
+        public void MobileSearches_AreRelayedToRecordedDevices()
         {
             StartWithDevice();
-            var search = Packet(0x28, SN);
-            search[9] = 0xF0;
+            using (var device2 = NewClient())
             using (var mobile = NewClient())
             {
-                Send(mobile, search);
+                Send(device2, Packet(0x20, SN + 1));
+                Assert.True(WaitFor(() => Recorded(SN + 1) >= 0));
+                foreach (var sn in new[] { SN, SN + 1 })
+                {
+                    var search = Packet(0x28, sn);
+                    search[9] = 0xF0;
+                    Send(mobile, search);
+                }
+                var relayed = Receive(device);
+                Assert.Equal(0x40, relayed[1]);
+                Assert.Equal(SN, BitConverter.ToUInt32(relayed, 4));
+                // the second search is queued while the first is relayed
+                Assert.Equal(SN + 1, BitConverter.ToUInt32(Receive(device2), 4));
             }
-            var relayed = Receive(device);
-            Assert.Equal(0x40, relayed[1]);
-            Assert.Equal(SN, BitConverter.ToUInt32(relayed, 4));
         }
 
         [Fact]
