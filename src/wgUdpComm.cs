@@ -5,7 +5,7 @@ namespace VALMEDOR.Core
     public static class wgUdpComm
     {
         /// <summary>extra wait (ms) for a device reached over the internet</summary>
-        public static int timeourMsInternet = 2000;
+        public static int timeoutMsInternet = 2000;
 
         /// <summary>turns off Windows' UDP connection reset (SIO_UDP_CONNRESET); elsewhere nothing is needed</summary>
         public static void SockSpecialSet(ref Socket sock)

@@ -372,11 +372,11 @@ namespace VALMEDOR.Core
 
                 if (iretHost == 2)
                 {
-                    parWaitMs += wgUdpComm.timeourMsInternet;
+                    parWaitMs += wgUdpComm.timeoutMsInternet;
                 }
                 else if (wgTools.bUDPCloud>0)
                 {
-                    parWaitMs += wgUdpComm.timeourMsInternet;
+                    parWaitMs += wgUdpComm.timeoutMsInternet;
                 }
                    
 
@@ -500,7 +500,7 @@ namespace VALMEDOR.Core
 
                 if (iretHost == 2)
                 {
-                    parWaitMs += wgUdpComm.timeourMsInternet;
+                    parWaitMs += wgUdpComm.timeoutMsInternet;
                 }
 
 
@@ -623,7 +623,7 @@ namespace VALMEDOR.Core
 
                 if (iretHost == 2)
                 {
-                    parWaitMs += wgUdpComm.timeourMsInternet;
+                    parWaitMs += wgUdpComm.timeoutMsInternet;
                 }
 
 
@@ -697,7 +697,7 @@ namespace VALMEDOR.Core
 
                     if (iretHost == 2)
                     {
-                        parWaitMsLast += wgUdpComm.timeourMsInternet;
+                        parWaitMsLast += wgUdpComm.timeoutMsInternet;
                     }
                 }
 
@@ -779,11 +779,11 @@ namespace VALMEDOR.Core
 
                 if (iretHost == 2)
                 {
-                    parWaitMs += wgUdpComm.timeourMsInternet;
+                    parWaitMs += wgUdpComm.timeoutMsInternet;
                 }
                 else if (wgTools.bUDPCloud > 0)
                 {
-                    parWaitMs += wgUdpComm.timeourMsInternet;
+                    parWaitMs += wgUdpComm.timeoutMsInternet;
                 }
 
 
