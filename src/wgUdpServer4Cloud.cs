@@ -218,21 +218,21 @@ namespace VALMEDOR.Core
                     if (WGPacket.Parsing4Watching(ref rcvbyt2, ((System.Net.IPEndPoint)endpoint).Port) >= 0)
                     {
                         //更新客户端对云服务器地址
-                        uint cc = 0;
+                        uint sn = 0;
                         if (rcvbyt2.Length == 64)
                         {
                             if (rcvbyt2[1] == 0x20 && rcvbyt2[51] >= 19)
                             {
-                                cc = System.BitConverter.ToUInt32(rcvbyt2, 0 + 4);
+                                sn = System.BitConverter.ToUInt32(rcvbyt2, 4);
                             }
                         }
                         else
                         {
-                            cc = System.BitConverter.ToUInt32(rcvbyt2, 0 + 8);
+                            sn = System.BitConverter.ToUInt32(rcvbyt2, 8);
                         }
-                        if (cc > 100000000 && cc < 500000000)
+                        if (sn > 100000000 && sn < 500000000)
                         {
-                            VALMEDOR.Core.wgTools.UDPCloudUpdate(cc, ((System.Net.IPEndPoint)endpoint).Address.ToString(), ((System.Net.IPEndPoint)endpoint).Port);
+                            VALMEDOR.Core.wgTools.UDPCloudUpdate(sn, ((System.Net.IPEndPoint)endpoint).Address.ToString(), ((System.Net.IPEndPoint)endpoint).Port);
                         }
 
 
@@ -422,8 +422,8 @@ namespace VALMEDOR.Core
                                     chk = (Byte[])UDPQueue.Dequeue();
                                 }
 
-                                Int64 @long = getXidOfCommand(chk);
-                                if (xid != 0 && xid != @long && xid != uint.MaxValue)
+                                Int64 recvXid = getXidOfCommand(chk);
+                                if (xid != 0 && xid != recvXid && xid != uint.MaxValue)
                                 {
                                     continue;
                                 }
@@ -546,8 +546,8 @@ namespace VALMEDOR.Core
                                     chk = (Byte[])UDPQueue.Dequeue();
                                 }
 
-                                Int64 @long = getXidOfCommand(chk);
-                                if (xid != 0 && xid != @long && xid != uint.MaxValue)
+                                Int64 recvXid = getXidOfCommand(chk);
+                                if (xid != 0 && xid != recvXid && xid != uint.MaxValue)
                                 {
                                     continue;
                                 }
@@ -830,8 +830,8 @@ namespace VALMEDOR.Core
                                     chk = (Byte[])UDPQueue4Mobile.Dequeue();
                                 }
 
-                                Int64 @long = getXidOfCommand(chk);
-                                if (xid != 0 && xid != @long && xid != uint.MaxValue)
+                                Int64 recvXid = getXidOfCommand(chk);
+                                if (xid != 0 && xid != recvXid && xid != uint.MaxValue)
                                 {
                                     others.Enqueue(chk);
                                     continue;
