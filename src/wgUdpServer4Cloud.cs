@@ -159,10 +159,7 @@ namespace VALMEDOR.Core
             try
             {
 
-                System.Net.EndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
-
-
-                System.Net.EndPoint endpoint = ep;
+                System.Net.EndPoint endpoint = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
 
                 try
                 {
@@ -361,10 +358,8 @@ namespace VALMEDOR.Core
             try
             {
                 System.Net.IPEndPoint endp = null;
-                string iPaddr = ipAddr;
-                int iPPort = ipPort;
              
-                int iretHost = GetIPEndByIPAddr(iPaddr, iPPort, ref endp);
+                int iretHost = GetIPEndByIPAddr(ipAddr, ipPort, ref endp);
                 if (iretHost < 0)
                 {
                     return iret;
@@ -388,11 +383,10 @@ namespace VALMEDOR.Core
                 if (endp != null)
 
                 {
-                    System.Net.EndPoint epTemp = endp;
                     int tries = 3;
                     while (tries-- > 0)
                     {
-                        UdpSocket.SendTo(cmd, epTemp);
+                        UdpSocket.SendTo(cmd, endp);
                         listenStartRun();
 
                         Int64 dtEnd = System.DateTime.Now.Ticks;
@@ -429,13 +423,7 @@ namespace VALMEDOR.Core
                                 }
 
 
-                                int bValid = 1;
                                 if (!wgUdpComm.isValidRecvCommand(cmd, chk))
-                                {
-                                    bValid = 0;
-                                }
-
-                                if (bValid <= 0)
                                 {
                                     continue;
                                 }
@@ -512,11 +500,10 @@ namespace VALMEDOR.Core
                 if (endp != null)
 
                 {
-                    System.Net.EndPoint epTemp = endp;
                     int tries = 3;
                     while (tries-- > 0)
                     {
-                        UdpSocket.SendTo(cmd, epTemp);
+                        UdpSocket.SendTo(cmd, endp);
                         listenStartRun();
 
                         Int64 dtEnd = System.DateTime.Now.Ticks;
@@ -553,13 +540,7 @@ namespace VALMEDOR.Core
                                 }
 
 
-                                int bValid = 1;
                                 if (!wgUdpComm.isValidRecvCommand(cmd, chk))
-                                {
-                                    bValid = 0;
-                                }
-
-                                if (bValid <= 0)
                                 {
                                     continue;
                                 }
@@ -631,10 +612,9 @@ namespace VALMEDOR.Core
                 if (endp != null)
 
                 {
-                    System.Net.EndPoint epTemp = endp;
                    
                    
-                        UdpSocket.SendTo(cmd, epTemp);
+                        UdpSocket.SendTo(cmd, endp);
                         listenStartRun();
                         iret = 1;
 
@@ -708,7 +688,6 @@ namespace VALMEDOR.Core
                     cmdtemp = new byte[cmd.Length];
                     Array.Copy(cmd, cmdtemp, cmd.Length);
 
-                    System.Net.EndPoint epTemp = endp;
 
 
                     try
@@ -720,7 +699,7 @@ namespace VALMEDOR.Core
 
                         if (UdpSocket != null)
                         {
-                            UdpSocket.SendTo(cmd, epTemp);
+                            UdpSocket.SendTo(cmd, endp);
                             listenStartRun();
                         }
                     }
@@ -730,7 +709,7 @@ namespace VALMEDOR.Core
                         Thread.Sleep(20);
                         if (UdpSocket != null)
                         {
-                            UdpSocket.SendTo(cmd, epTemp);
+                            UdpSocket.SendTo(cmd, endp);
                             listenStartRun();
                         }
                     }
@@ -768,10 +747,8 @@ namespace VALMEDOR.Core
             {
                 bWaiting4Mobile = true;
                 System.Net.IPEndPoint endp = null;
-                string iPaddr = ipAddr;
-                int iPPort = ipPort;
                
-                int iretHost = GetIPEndByIPAddr(iPaddr, iPPort, ref endp);
+                int iretHost = GetIPEndByIPAddr(ipAddr, ipPort, ref endp);
                 if (iretHost < 0)
                 {
                     return iret;
@@ -796,11 +773,10 @@ namespace VALMEDOR.Core
                 if (endp != null)
 
                 {
-                    System.Net.EndPoint epTemp = endp;
                     int tries = 3;
                     while (tries-- > 0)
                     {
-                        UdpSocket.SendTo(cmd, epTemp);
+                        UdpSocket.SendTo(cmd, endp);
                         listenStartRun();
 
                         Int64 dtEnd = System.DateTime.Now.Ticks;
@@ -838,13 +814,7 @@ namespace VALMEDOR.Core
                                 }
 
 
-                                int bValid = 1;
                                 if (!wgUdpComm.isValidRecvCommand(cmd, chk))
-                                {
-                                    bValid = 0;
-                                }
-
-                                if (bValid <= 0)
                                 {
                                     others.Enqueue(chk);
                                     continue;
