@@ -165,7 +165,7 @@ namespace VALMEDOR.Core
                 {
                     System.Net.EndPoint epLocal = new System.Net.IPEndPoint(string.IsNullOrEmpty(wgTools.UDPCloudIP) ? System.Net.IPAddress.Any : System.Net.IPAddress.Parse(wgTools.UDPCloudIP), wgTools.UDPCloudShortPort);//This socket is still not bound to a port. To bind, you need to call Socket.Bind method.
                     UdpSocket.Bind(epLocal);
-                    wgRunInfoLog.addEvent(new InfoRow() { desc = string.Format(CommonStr.strCloudServer + "-2"), information = $"{"IP"} ={epLocal.ToString()}" });
+                    wgRunInfoLog.addEvent(new InfoRow() { desc = CommonStr.strCloudServer + "-2", information = $"IP ={epLocal}" });
 
                 }
                 catch (System.Exception e)
@@ -196,7 +196,7 @@ namespace VALMEDOR.Core
                         {
                             System.Net.EndPoint epLocal = new System.Net.IPEndPoint(string.IsNullOrEmpty(wgTools.UDPCloudIP) ? System.Net.IPAddress.Any : System.Net.IPAddress.Parse(wgTools.UDPCloudIP), wgTools.UDPCloudShortPort);//This socket is still not bound to a port. To bind, you need to call Socket.Bind method.
                             UdpSocket.Bind(epLocal);
-                            wgRunInfoLog.addEvent(new InfoRow() { desc = string.Format(CommonStr.strCloudServer + "-2!"), information = $"{"IP"} ={epLocal.ToString()}" });
+                            wgRunInfoLog.addEvent(new InfoRow() { desc = CommonStr.strCloudServer + "-2!", information = $"IP ={epLocal}" });
                         }
                         catch (Exception e)
                         {
@@ -229,7 +229,7 @@ namespace VALMEDOR.Core
                         }
                         if (sn > 100000000 && sn < 500000000)
                         {
-                            VALMEDOR.Core.wgTools.UDPCloudUpdate(sn, ((System.Net.IPEndPoint)endpoint).Address.ToString(), ((System.Net.IPEndPoint)endpoint).Port);
+                            wgTools.UDPCloudUpdate(sn, ((System.Net.IPEndPoint)endpoint).Address.ToString(), ((System.Net.IPEndPoint)endpoint).Port);
                         }
 
 
@@ -269,7 +269,7 @@ namespace VALMEDOR.Core
             Int64 eid = -1;
             try
             {
-                if (cmd.Length >= VALMEDOR.Core.WGPacket.MinSize)
+                if (cmd.Length >= WGPacket.MinSize)
                 {
                     eid = cmd[7];
                     eid <<= 24;
@@ -329,7 +329,7 @@ namespace VALMEDOR.Core
                         ipEntry = System.Net.Dns.GetHostEntry(ipAddr);
                         if (ipEntry.AddressList.Length > 0)
                         {
-                            endp = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ipEntry.AddressList[0].ToString()), ipPort);
+                            endp = new System.Net.IPEndPoint(ipEntry.AddressList[0], ipPort);
                             iretHost = 2;
                         }
                     }
@@ -392,7 +392,7 @@ namespace VALMEDOR.Core
                         Int64 dtEnd = System.DateTime.Now.Ticks;
                         Int64 startDT = dtEnd;
 
-                        dtEnd += (Int64)(CommTimeoutMsMin * 1000 * 10);
+                        dtEnd += CommTimeoutMsMin * 1000 * 10;
                         if (CommTimeoutMsMin < parWaitMs && parWaitMs > 300 && parWaitMs < 10000)
                         {
                             dtEnd = startDT + parWaitMs * 1000 * 10;
@@ -403,7 +403,7 @@ namespace VALMEDOR.Core
                         }
 
                         Int64 ms100HasPast = 0;
-                        dtEnd += (Int64)(1000 * 10 * 30);// to ms
+                        dtEnd += 1000 * 10 * 30;// to ms
                         while (dtEnd > System.DateTime.Now.Ticks)
                         {
                             if (UDPQueue.Count > 0)
@@ -509,7 +509,7 @@ namespace VALMEDOR.Core
                         Int64 dtEnd = System.DateTime.Now.Ticks;
                         Int64 startDT = dtEnd;
 
-                        dtEnd += (Int64)(CommTimeoutMsMin * 1000 * 10);
+                        dtEnd += CommTimeoutMsMin * 1000 * 10;
                         if (CommTimeoutMsMin < parWaitMs && parWaitMs > 300 && parWaitMs < 10000)
                         {
                             dtEnd = startDT + parWaitMs * 1000 * 10;
@@ -520,7 +520,7 @@ namespace VALMEDOR.Core
                         }
 
                         Int64 ms100HasPast = 0;
-                        dtEnd += (Int64)(1000 * 10 * 30);// to ms
+                        dtEnd += 1000 * 10 * 30;// to ms
                         while (dtEnd > System.DateTime.Now.Ticks)
                         {
                             if (UDPQueue.Count > 0)
@@ -782,7 +782,7 @@ namespace VALMEDOR.Core
                         Int64 dtEnd = System.DateTime.Now.Ticks;
                         Int64 startDT = dtEnd;
 
-                        dtEnd += (Int64)(CommTimeoutMsMin * 1000 * 10);
+                        dtEnd += CommTimeoutMsMin * 1000 * 10;
                         if (CommTimeoutMsMin < parWaitMs && parWaitMs > 300 && parWaitMs < 10000)
                         {
                             dtEnd = startDT + parWaitMs * 1000 * 10;
@@ -793,7 +793,7 @@ namespace VALMEDOR.Core
                         }
 
                         Int64 ms100HasPast = 0;
-                        dtEnd += (Int64)(1000 * 10 * 30);// to ms
+                        dtEnd += 1000 * 10 * 30;// to ms
                         while (dtEnd > System.DateTime.Now.Ticks)
                         {
                             if (UDPQueue4Mobile.Count > 0)
