@@ -24,7 +24,7 @@ namespace VALMEDOR.Example
                 }
 
                 uint sn = (uint)wgTools.arrSNReceived[0];
-                byte[] cmd = new byte[64];
+                byte[] cmd = new byte[WGPacket.MinSize];
                 cmd[1] = 0x20;
                 BitConverter.GetBytes(sn).CopyTo(cmd, 4);
                 byte[] recv = null;

@@ -8,7 +8,7 @@ namespace VALMEDOR.Core
         /// <summary>&gt;= 0 for a device packet the server takes: a short packet, or a long one up to 64+988 bytes; &lt; 0 for anything else</summary>
         public static int Parsing4Watching(ref byte[] pkt, int port)
         {
-            return pkt.Length >= MinSize && pkt.Length <= 64 + 988 ? 0 : -1;
+            return pkt.Length >= MinSize && pkt.Length <= MinSize + 988 ? 0 : -1;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace VALMEDOR.Core
         /// <summary>the SN a packet is for: offset 4 in a short packet, offset 8 in a longer one</summary>
         internal static uint snOfPacket(byte[] pkt)
         {
-            return BitConverter.ToUInt32(pkt, pkt.Length == 64 ? 4 : 8);
+            return BitConverter.ToUInt32(pkt, pkt.Length == WGPacket.MinSize ? 4 : 8);
         }
 
         public static void UDPCloudUpdate(uint sn, string ip, int port)

@@ -216,7 +216,7 @@ namespace VALMEDOR.Core
                     {
                         //更新客户端对云服务器地址
                         uint sn = 0;
-                        if (rcvbyt2.Length == 64)
+                        if (rcvbyt2.Length == WGPacket.MinSize)
                         {
                             if (rcvbyt2[1] == 0x20 && rcvbyt2[51] >= 19)
                             {
@@ -233,7 +233,7 @@ namespace VALMEDOR.Core
                         }
 
 
-                        if (rcvbyt2.Length == 64 && rcvbyt2[1] == 0x28 && rcvbyt2[9] == 0xF0)
+                        if (rcvbyt2.Length == WGPacket.MinSize && rcvbyt2[1] == 0x28 && rcvbyt2[9] == 0xF0)
                         {
                             lock (UDPQueue4Mobile.SyncRoot)
                             {
@@ -635,7 +635,7 @@ namespace VALMEDOR.Core
 
         private System.Collections.ArrayList arrSNReceived = new System.Collections.ArrayList();
 
-        private byte[] cmdtemp = new byte[64+988];
+        private byte[] cmdtemp = new byte[WGPacket.MinSize + 988];
         private volatile bool bWaiting4Mobile = false;//udp_get4shortpacket takes the replies from UDPQueue4Mobile while it waits
         public Int32 UDP_OnlySend(Byte[] cmd, int parWaitMs, string ipAddr, int ipPort)
         {
@@ -890,14 +890,14 @@ namespace VALMEDOR.Core
                             chk = UDPQueue4Mobile.Count > 0 ? (Byte[])UDPQueue4Mobile.Dequeue() : null;//udp_get4shortpacket may have cleared it
                         }
 
-                        if (chk != null && chk.Length == 64 && chk[1] == 0x28 && chk[9] == 0xF0)
+                        if (chk != null && chk.Length == WGPacket.MinSize && chk[1] == 0x28 && chk[9] == 0xF0)
                         {//搜索
                          //回应
                             uint sn = BitConverter.ToUInt32(chk, 4);
                             int i = -1;
                             if ((i = wgTools.arrSNReceived.IndexOf(sn)) >= 0)
                             {
-                                Byte[] recv = new byte[64];
+                                Byte[] recv = new byte[WGPacket.MinSize];
                                 chk[1] = 0x40;
                                 if (udp_get4shortpacket(chk, 300, 0, (String)wgTools.arrSNIP[i], (int)wgTools.arrSNPort[i], ref recv) > 0)
                                 {
